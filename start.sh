@@ -14,7 +14,7 @@ chmod 777 "$run"/body
 export MONO_IOMAP=all
 
 dotnet build -v q -nologo src/MobileServices.csproj >/dev/null
-[ ! -d stubs/SqlServer ] || dotnet build -v q -nologo stubs/SqlServer >/dev/null
+dotnet build -v q -nologo stubs/SqlServer >/dev/null
 
 for port in "$PORT" "$FASTCGI_PORT"; do
     if ss -Hltn "sport = :$port" | grep -q .; then
@@ -43,11 +43,9 @@ wait_port()
     exit 1
 }
 
-if [ -d stubs/SqlServer ]; then
-    dotnet stubs/SqlServer/bin/SqlServer.dll src/Web.config "$DB_FILE" src/App_Data/Schema.sql &
-    pids+=($!)
-    wait_port "$(sed -n 's/.*Data Source=[^,;]*,\([0-9]*\).*/\1/p' src/Web.config)"
-fi
+dotnet stubs/SqlServer/bin/SqlServer.dll src/Web.config "$DB_FILE" src/App_Data/Schema.sql &
+pids+=($!)
+wait_port "$(sed -n 's/.*Data Source=[^,;]*,\([0-9]*\).*/\1/p' src/Web.config)"
 
 fastcgi-mono-server4 /applications=/:"$top/src" /socket=tcp:127.0.0.1:"$FASTCGI_PORT" /printlog=false &
 pids+=($!)

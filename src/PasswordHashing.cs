@@ -33,6 +33,10 @@ namespace MobileServices
             using (SymmetricAlgorithm aes = Cipher())
             {
                 byte[] cipher = Convert.FromBase64String(text);
+                if (cipher.Length == 0)
+                {
+                    return "";
+                }
                 byte[] plain = aes.CreateDecryptor().TransformFinalBlock(cipher, 0, cipher.Length);
                 return Encoding.UTF8.GetString(plain);
             }
