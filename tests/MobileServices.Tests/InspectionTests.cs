@@ -84,12 +84,17 @@ namespace MobileServices.Tests
         }
 
         [Fact]
-        public void VehiclesAreListedAndFetched()
+        public void GetVinNumberListsAllVins()
         {
             string vin = AddVehicle();
             Result vins = Service.Post("api/Mobile/GetVinNumber", new { app_key = Service.AppKey, token = seed.Token, user_id = seed.UserId });
             Assert.Contains(Service.Rows(vins.Response).EnumerateArray(), row => row.GetProperty("vin").GetString() == vin);
+        }
 
+        [Fact]
+        public void GetVehicleGivesTheVehicleToTheUsersTokenOnly()
+        {
+            string vin = AddVehicle();
             Result vehicle = Service.Post("api/Mobile/GetVehicle", Ask(vin, null));
             Assert.Equal("Model A", Service.Rows(vehicle.Response)[0].GetProperty("model").GetString());
 
@@ -98,23 +103,41 @@ namespace MobileServices.Tests
         }
 
         [Fact]
-        public void InspectionIsOpenedWithDetailsAndLogThenShown()
+        public void AddInspectionWritesMasterDetailsAndLog()
         {
-            string vin = AddVehicle();
-            int id = AddInspection(vin);
+            int id = AddInspection(AddVehicle());
             int pairs = Database.Int("select count(*) from inspection_category ic inner join inspection_parameter ip on ic.id=ip.cat");
             Assert.Equal(pairs, Database.Int("select count(*) from inspection_detail where pidno=@p0", id));
             Assert.Equal(1, Database.Int("select count(*) from Log l inner join inspection_master m on m.vno=l.Entry where m.id=@p0 and l.remarks='New Entry' and l.s_user='Inspector'", id));
+        }
 
+        [Fact]
+        public void GetVehicleInfoGivesInspectionHistory()
+        {
+            string vin = AddVehicle();
+            int id = AddInspection(vin);
             JsonElement history = Part(Service.Post("api/Mobile/GetVehicleInfo", Ask(vin, null)), "json_history");
             Assert.Equal(id, history[0].GetProperty("id").GetInt32());
             Assert.Equal(-1, history[0].GetProperty("Stats").GetInt32());
+        }
 
+        [Fact]
+        public void GetInspectionDetailGivesTheMaster()
+        {
+            string vin = AddVehicle();
+            int id = AddInspection(vin);
             JsonElement master = Part(Service.Post("api/Mobile/GetInspectionDetail", Ask(vin, id.ToString())), "json_inspection");
             Assert.Equal(vin, master[0].GetProperty("chasis_no").GetString());
+        }
 
-            JsonElement form = Part(Service.Post("api/Mobile/GetInpsectionForm", Ask(vin, id.ToString())), "json_inspection_master");
-            Assert.Contains(form.EnumerateArray(), row => row.GetProperty("name").GetString() == "Pads");
+        [Fact]
+        public void GetInpsectionFormGivesCategoriesAndParameters()
+        {
+            string vin = AddVehicle();
+            int id = AddInspection(vin);
+            Result result = Service.Post("api/Mobile/GetInpsectionForm", Ask(vin, id.ToString()));
+            Assert.Contains(Part(result, "json_category").EnumerateArray(), row => row.GetProperty("id").GetInt32() == category);
+            Assert.Contains(Part(result, "json_inspection_master").EnumerateArray(), row => row.GetProperty("name").GetString() == "Pads");
         }
 
         [Fact]

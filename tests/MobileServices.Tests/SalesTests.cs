@@ -165,21 +165,38 @@ namespace MobileServices.Tests
             return new { UserInfo = seed.UserInfo, id = id, orderno = "1", zone = seed.UserId, town = seed.Town.ToString(), customer = customer.ToString(), transport = "", edate = "", total_qty = "5", total_amount = "50", OrderDetail = lines };
         }
 
+        static int PlaceOrder(Seed seed, int customer)
+        {
+            string two = "[{\"product\":" + seed.Product + ",\"qty\":2,\"rate\":10,\"amount\":20},{\"product\":" + seed.Product + ",\"qty\":3,\"rate\":10,\"amount\":30}]";
+            Assert.Equal("New Order Create Successfully", Service.Post("NewOrder", Order(seed, customer, null, two)).Message);
+            return Database.Int("select id from OrderMaster where users=@p0 and orderno=1 and customer=@p1", seed.Code, customer);
+        }
+
         [Fact]
-        public void OrdersArePlacedReplacedAndDeleted()
+        public void NewOrderWritesMasterAndLines()
+        {
+            Seed seed = Seed.SalesOfficer();
+            int order = PlaceOrder(seed, seed.Customer("Buyer " + seed.Code));
+            Assert.Equal(2, Database.Int("select count(*) from OrderDetail where pid=@p0", order));
+        }
+
+        [Fact]
+        public void UpdateOrderReplacesTheOrderAndItsLines()
         {
             Seed seed = Seed.SalesOfficer();
             int customer = seed.Customer("Buyer " + seed.Code);
-            string two = "[{\"product\":" + seed.Product + ",\"qty\":2,\"rate\":10,\"amount\":20},{\"product\":" + seed.Product + ",\"qty\":3,\"rate\":10,\"amount\":30}]";
-            Assert.Equal("New Order Create Successfully", Service.Post("NewOrder", Order(seed, customer, null, two)).Message);
-            int order = Database.Int("select id from OrderMaster where users=@p0 and orderno=1 and customer=@p1", seed.Code, customer);
-            Assert.Equal(2, Database.Int("select count(*) from OrderDetail where pid=@p0", order));
-
+            int order = PlaceOrder(seed, customer);
             string one = "[{\"product\":" + seed.Product + ",\"qty\":5,\"rate\":10,\"amount\":50}]";
             Assert.Equal("Order Updated Successfully", Service.Post("UpdateOrder", Order(seed, customer, order.ToString(), one)).Message);
             Assert.Equal(5, Database.Int("select sum(qty) from OrderDetail where pid=@p0 having count(*)=1", order));
             Assert.Equal(1, Database.Int("select count(*) from OrderMaster where id=@p0", order));
+        }
 
+        [Fact]
+        public void DeleteOrderDeletesOnce()
+        {
+            Seed seed = Seed.SalesOfficer();
+            int order = PlaceOrder(seed, seed.Customer("Buyer " + seed.Code));
             Assert.Equal("Order Deleted Successfully", Service.Post("DeleteOrder", new { UserInfo = seed.UserInfo, id = order.ToString(), orderno = "1" }).Message);
             Assert.Equal(0, Database.Int("select count(*) from OrderDetail where pid=@p0", order));
             Assert.Equal("Unable To Delete This Order", Service.Post("DeleteOrder", new { UserInfo = seed.UserInfo, id = order.ToString(), orderno = "1" }).Message);
