@@ -16,7 +16,8 @@ export MONO_IOMAP=all
 dotnet build -v q -nologo src/MobileServices.csproj >/dev/null
 dotnet build -v q -nologo stubs/SqlServer >/dev/null
 
-for port in "$PORT" "$FASTCGI_PORT"; do
+DB_PORT=$(sed -n 's/.*Data Source=[^,;]*,\([0-9]*\).*/\1/p' src/Web.config)
+for port in "$DB_PORT" "$PORT" "$FASTCGI_PORT"; do
     if ss -Hltn "sport = :$port" | grep -q .; then
         echo "start.sh: port $port is in use" >&2
         exit 1
@@ -45,7 +46,7 @@ wait_port()
 
 dotnet stubs/SqlServer/bin/SqlServer.dll src/Web.config "$DB_FILE" src/App_Data/Schema.sql &
 pids+=($!)
-wait_port "$(sed -n 's/.*Data Source=[^,;]*,\([0-9]*\).*/\1/p' src/Web.config)"
+wait_port "$DB_PORT"
 
 fastcgi-mono-server4 /applications=/:"$top/src" /socket=tcp:127.0.0.1:"$FASTCGI_PORT" /printlog=false &
 pids+=($!)
