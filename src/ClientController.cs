@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using MobileServices;
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using System.Web;
@@ -63,6 +64,7 @@ namespace MobileServices.Controllers
                 {
                     obj.Status = 0;
                     obj.Message = "Incorrect Username/Password";
+                    return obj;
                 }
                 if (!PasswordHashing.Decrypt(email_pass).Equals(pass))
                 {
@@ -208,7 +210,7 @@ namespace MobileServices.Controllers
                 dt = new DataTable();
                 string sel = "select Code from Town where Name='" + Quote(json.TownName.Trim()) + "' and CCode="+Number(json.ZoneId) + ";";
                 int check=DbFile.IList_ExecuteScalerValue(sel);
-                if(check>0)
+                if(check>0 && check.ToString() != json.TownId)
                 {
                     obj.Status = 0;
                     obj.Message = "Town Name Already Exist";
@@ -216,7 +218,7 @@ namespace MobileServices.Controllers
                 }
                 int town_id = 0;
                 if(!Int32.TryParse(json.TownId,out town_id)) { 
-                string sql = " Insert Into Town(CCODE,NAME,EDATE,ACTIVE,name_urdu) values(" + Number(json.ZoneId) + ",'" + Quote(json.TownName.Trim()) + "','" + DateTime.Now.ToString("yyyy-MM-dd hh:mm:ss") + "',1,'"+Quote(json.TownName)+"');select SCOPE_IDENTITY() as code;";
+                string sql = " Insert Into Town(CCODE,NAME,EDATE,ACTIVE,name_urdu) values(" + Number(json.ZoneId) + ",'" + Quote(json.TownName.Trim()) + "','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',1,'"+Quote(json.TownName)+"');select SCOPE_IDENTITY() as code;";
                     int town_n_id = DbFile.IList_ExecuteScalerValue(sql);
                     if (town_n_id > 0)
                     {
@@ -316,7 +318,7 @@ namespace MobileServices.Controllers
                 string sel = "select top 1 code from Transport where Name='" + Quote(json.TransportName.Trim()) + "' ;";
                 int check = DbFile.IList_ExecuteScalerValue(sel);
                 string id = "";
-                if (check > 0)
+                if (check > 0 && check.ToString() != json.TransportId)
                 {
                     obj.Status = 0;
                     obj.Message = "Transport Name Already Added";
@@ -362,7 +364,7 @@ namespace MobileServices.Controllers
                 }
                 if (id.Trim() != "")
                 {
-                    if (json.Image.ToString().Trim() != "")
+                    if ((json.Image ?? "").Trim() != "")
                     {
                         SaveImage(id.ToString(), json.Image, "Transports");
                         string sql2 = " Update Transport set url='/Images/Transports/" + id.ToString() + "/" + id.ToString() + ".jpg' where id=" + id.ToString() + ";";
@@ -392,10 +394,14 @@ namespace MobileServices.Controllers
                 data = data.Substring(data.LastIndexOf(',') + 1);
             }
             Byte[] bitmapData = Convert.FromBase64String(data);
-            System.IO.MemoryStream streamBitmap = new System.IO.MemoryStream(bitmapData, 0, bitmapData.Length);
-            streamBitmap.Write(bitmapData, 0, bitmapData.Length);
-            System.Drawing.Image image = System.Drawing.Image.FromStream(streamBitmap, true);
-            image.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+            using (System.IO.MemoryStream streamBitmap = new System.IO.MemoryStream(bitmapData, 0, bitmapData.Length))
+            {
+                streamBitmap.Write(bitmapData, 0, bitmapData.Length);
+                using (System.Drawing.Image image = System.Drawing.Image.FromStream(streamBitmap, true))
+                {
+                    image.Save(imgPath, System.Drawing.Imaging.ImageFormat.Jpeg);
+                }
+            }
         }
         [HttpPost]
         [Route("AddCustomer")]
@@ -414,7 +420,7 @@ namespace MobileServices.Controllers
                 string id = "";
                 string sel = "select top 1 acode from ac where Title='" + Quote(json.CustomerName.Trim()) + "' ;";
                 int check = DbFile.IList_ExecuteScalerValue(sel);
-                if (check > 0)
+                if (check > 0 && check.ToString() != json.CustomerId)
                 {
                     obj.Status = 0;
                     obj.Message = "Customer Name Already Added";
@@ -460,7 +466,7 @@ namespace MobileServices.Controllers
                 }
                 if (id.Trim() != "")
                 {
-                    if (json.Image.ToString().Trim() != "")
+                    if ((json.Image ?? "").Trim() != "")
                     {
                         SaveImage(id.ToString(), json.Image, "Customer");
                         string sql2 = " Update Customer set image_url='/Images/Customer/" + id.ToString() + "/" + id.ToString() + ".jpg' where id=" + id.ToString() + ";";
@@ -588,27 +594,33 @@ namespace MobileServices.Controllers
                 }
                 DataTable OrderDetail = (DataTable)JsonConvert.DeserializeObject(json.OrderDetail.ToString(), (typeof(DataTable)));
                 string sql = "insert into OrderMaster(orderno,users,zone,town,customer,transport,edate,total_qty,total_amount) values(" + OrderNo + "," + Number(UserInfo.UserId) + "," + Convert.ToInt32(json.zone) + "," + Convert.ToInt32(json.town) + "," + Convert.ToInt32(json.customer) + "," + (json.transport.Trim() == "" ? "null" : Convert.ToInt32(json.transport).ToString()) + ",'" + DateTime.Now.ToString("yyyy-MM-dd") + "'," + Convert.ToDecimal(json.total_qty) + "," + Convert.ToDecimal(json.total_amount) + ");select SCOPE_IDENTITY() as code;";
-                int id = DbFile.IList_ExecuteScalerValue(sql);
-                int od = 0;
-                if (id > 0)
+                using (SqlConnection con = new SqlConnection(DbFile.cs))
                 {
-                    sql = "";
-                    foreach (DataRow pdr in OrderDetail.Rows)
+                    con.Open();
+                    SqlTransaction trans = con.BeginTransaction();
+                    int id = DbFile.IList_ExecuteScalerValue(sql, trans);
+                    int od = 0;
+                    if (id > 0)
                     {
-                        sql += "insert into OrderDetail(pid,product,qty,rate,amount) values(" + id + "," + Number(pdr["product"]) + "," + Convert.ToDecimal(pdr["qty"]) + "," + Convert.ToDecimal(pdr["rate"]) + "," + Convert.ToDecimal(pdr["amount"]) + ");";
+                        sql = "";
+                        foreach (DataRow pdr in OrderDetail.Rows)
+                        {
+                            sql += "insert into OrderDetail(pid,product,qty,rate,amount) values(" + id + "," + Number(pdr["product"]) + "," + Convert.ToDecimal(pdr["qty"]) + "," + Convert.ToDecimal(pdr["rate"]) + "," + Convert.ToDecimal(pdr["amount"]) + ");";
 
+                        }
+                        od = DbFile.IList_execute(sql, trans);
+                        if (od > 0)
+                        {
+                            trans.Commit();
+                            obj.Status = 1;
+                            obj.Message = "New Order Create Successfully";
+                        }
                     }
-                    od = DbFile.IList_execute(sql);
-                    if (od > 0)
+                    else
                     {
-                        obj.Status = 1;
-                        obj.Message = "New Order Create Successfully";
+                        obj.Status = 0;
+                        obj.Message = "Unable To Create New Order";
                     }
-                }
-                else
-                {
-                    obj.Status = 0;
-                    obj.Message = "Unable To Create New Order";
                 }
 
 
@@ -633,37 +645,43 @@ namespace MobileServices.Controllers
                 int a = 0;
                
                 string dSql = " Delete from OrderDetail where pid in (select id from OrderMaster where id=" + Convert.ToInt32(json.id) + " and users=" + Number(UserInfo.UserId) + "); Delete from OrderMaster where id=" + Convert.ToInt32(json.id) + " and users=" + Number(UserInfo.UserId) + "; ";
-                int del = DbFile.IList_execute(dSql);
-                if (del > 0)
+                using (SqlConnection con = new SqlConnection(DbFile.cs))
                 {
-                    string sql = " SET IDENTITY_INSERT OrderMaster ON ;  insert into OrderMaster(id,orderno,users,zone,town,customer,transport,edate,total_qty,total_amount) values (" + Number(json.id) + "," + Number(json.orderno) + "," + Number(UserInfo.UserId) + "," + Convert.ToInt32(json.zone) + "," + Convert.ToInt32(json.town) + "," + Convert.ToInt32(json.customer) + " ," + (json.transport.Trim() == "" ? "null" : Convert.ToInt32(json.transport).ToString()) + ",'" + DateTime.Now.ToString("yyyy-MM-dd") + "'," + Convert.ToDecimal(json.total_qty) + "," + Convert.ToDecimal(json.total_amount) + "); SET IDENTITY_INSERT OrderMaster OFF ; ";
-                    int id = DbFile.IList_execute(sql);
-                    if (id > 0)
+                    con.Open();
+                    SqlTransaction trans = con.BeginTransaction();
+                    int del = DbFile.IList_execute(dSql, trans);
+                    if (del > 0)
                     {
-                        sql = "";
-                        DataTable OrderDetail = (DataTable)JsonConvert.DeserializeObject(json.OrderDetail.ToString(), (typeof(DataTable)));
-                        foreach (DataRow pdr in OrderDetail.Rows)
+                        string sql = " SET IDENTITY_INSERT OrderMaster ON ;  insert into OrderMaster(id,orderno,users,zone,town,customer,transport,edate,total_qty,total_amount) values (" + Number(json.id) + "," + Number(json.orderno) + "," + Number(UserInfo.UserId) + "," + Convert.ToInt32(json.zone) + "," + Convert.ToInt32(json.town) + "," + Convert.ToInt32(json.customer) + " ," + (json.transport.Trim() == "" ? "null" : Convert.ToInt32(json.transport).ToString()) + ",'" + DateTime.Now.ToString("yyyy-MM-dd") + "'," + Convert.ToDecimal(json.total_qty) + "," + Convert.ToDecimal(json.total_amount) + "); SET IDENTITY_INSERT OrderMaster OFF ; ";
+                        int id = DbFile.IList_execute(sql, trans);
+                        if (id > 0)
                         {
-                            sql += "insert into OrderDetail(pid,product,qty,rate,amount) values(" + Convert.ToInt32(json.id) + "," + Number(pdr["product"]) + "," + Convert.ToDecimal(pdr["qty"]) + "," + Convert.ToDecimal(pdr["rate"]) + "," + Convert.ToDecimal(pdr["amount"]) + ");";
+                            sql = "";
+                            DataTable OrderDetail = (DataTable)JsonConvert.DeserializeObject(json.OrderDetail.ToString(), (typeof(DataTable)));
+                            foreach (DataRow pdr in OrderDetail.Rows)
+                            {
+                                sql += "insert into OrderDetail(pid,product,qty,rate,amount) values(" + Convert.ToInt32(json.id) + "," + Number(pdr["product"]) + "," + Convert.ToDecimal(pdr["qty"]) + "," + Convert.ToDecimal(pdr["rate"]) + "," + Convert.ToDecimal(pdr["amount"]) + ");";
 
+                            }
+
+                            a = DbFile.IList_execute(sql, trans);
+                            if (a > 0)
+                            {
+                                trans.Commit();
+                                obj.Status = 1;
+                                obj.Message = "Order Updated Successfully";
+                            }
                         }
-
-                        a = DbFile.IList_execute(sql);
-                        if (a > 0)
+                        else
                         {
-                            obj.Status = 1;
-                            obj.Message = "Order Updated Successfully";
+                            obj.Status = 0;
+                            obj.Message = "Unable To Update Order";
                         }
-                    }
-                    else
+                    }else
                     {
                         obj.Status = 0;
                         obj.Message = "Unable To Update Order";
                     }
-                }else
-                {
-                    obj.Status = 0;
-                    obj.Message = "Unable To Update Order";
                 }
             }
             catch (Exception ez) { obj.Status = 0; obj.Message = "Database Exception"; }
@@ -721,6 +739,7 @@ namespace MobileServices.Controllers
                 {
                     obj.Status = 0;
                     obj.Message = "Incorrect OldPassword";
+                    return obj;
                 }
                 if (!PasswordHashing.Decrypt(email_pass).Equals(oldPass))
                 {

@@ -37,8 +37,24 @@ namespace MobileServices
             }
         }
 
-        private static object Scalar(string sql)
+        // Runs the SQL inside the caller's transaction, so that what fails after it undoes it too.
+        public static int IList_execute(string sql, SqlTransaction trans)
         {
+            using (SqlCommand cmd = new SqlCommand(sql, trans.Connection, trans))
+            {
+                return cmd.ExecuteNonQuery();
+            }
+        }
+
+        private static object Scalar(string sql, SqlTransaction trans = null)
+        {
+            if (trans != null)
+            {
+                using (SqlCommand cmd = new SqlCommand(sql, trans.Connection, trans))
+                {
+                    return cmd.ExecuteScalar();
+                }
+            }
             using (SqlConnection con = new SqlConnection(cs))
             using (SqlCommand cmd = new SqlCommand(sql, con))
             {
@@ -47,9 +63,9 @@ namespace MobileServices
             }
         }
 
-        public static int IList_ExecuteScalerValue(string sql)
+        public static int IList_ExecuteScalerValue(string sql, SqlTransaction trans = null)
         {
-            object value = Scalar(sql);
+            object value = Scalar(sql, trans);
             return value == null || value == DBNull.Value ? 0 : Convert.ToInt32(value);
         }
 

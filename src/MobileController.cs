@@ -77,6 +77,10 @@ namespace MobileServices.Controllers
                     return r;
                 }
 
+                r = DbFile.VerifyAccount(r, app_key, user_id, json.token);
+                if (r.Status != -1)
+                    return r;
+
                 string old_pass_db = DbFile.IList_ExecuteScalerValue_String("select USERS_PASS from [USERS] where USERS='" + SqlText(user_id) + "'");
                 if (old_pass_db.Trim() == string.Empty)
                 {
@@ -256,8 +260,6 @@ namespace MobileServices.Controllers
                                 ",'" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + image + "','" + SqlText(json.name) + "'," +
                                 "'" + SqlText(json.phone) + "','" + SqlText(json.mobile) + "','" + SqlText(json.address) + "');";
 
-                status = DbFile.IList_execute(query);
-
                 directory = System.Web.Hosting.HostingEnvironment.MapPath("~/Images/VehicleImages/" + code_max);
                 if (!Directory.Exists(directory))
                 {
@@ -272,10 +274,16 @@ namespace MobileServices.Controllers
                 }
 
                 byte[] imgByte = Convert.FromBase64String(json.image);
-                MemoryStream ms = new MemoryStream(imgByte, 0, imgByte.Length);
-                ms.Write(imgByte, 0, imgByte.Length);
-                Image img = Image.FromStream(ms, true);
-                img.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
+                using (MemoryStream ms = new MemoryStream(imgByte, 0, imgByte.Length))
+                {
+                    ms.Write(imgByte, 0, imgByte.Length);
+                    using (Image img = Image.FromStream(ms, true))
+                    {
+                        img.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    }
+                }
+
+                status = DbFile.IList_execute(query);
 
                 if (status > 0)
                 {
@@ -347,10 +355,14 @@ namespace MobileServices.Controllers
                     json.image = json.image.Substring(json.image.LastIndexOf(',') + 1);
                 }
                 byte[] imgByte = Convert.FromBase64String(json.image);
-                MemoryStream ms = new MemoryStream(imgByte, 0, imgByte.Length);
-                ms.Write(imgByte, 0, imgByte.Length);
-                Image img = Image.FromStream(ms, true);
-                img.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
+                using (MemoryStream ms = new MemoryStream(imgByte, 0, imgByte.Length))
+                {
+                    ms.Write(imgByte, 0, imgByte.Length);
+                    using (Image img = Image.FromStream(ms, true))
+                    {
+                        img.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
+                    }
+                }
 
 
                 string query = " Update vehicle set vin='" + SqlText(json.vin) + "',maker='" + SqlText(json.maker) + "',model='" + SqlText(json.model) + "',colour='" + SqlText(json.colour) + "', mileage='" + SqlText(json.mileage) + "',fuel_type='" + SqlText(json.fuel_type) + "', years='" + SqlText(json.years) + "',engno='" + SqlText(json.engno) + "',regno='" + SqlText(json.regno) + "', img='" + image + "' where code='" + SqlText(json.id) + "'";

@@ -6,7 +6,8 @@ CREATE TABLE city (code INT PRIMARY KEY, Name NVARCHAR(100), pcode INT);
 CREATE VIEW Zone AS SELECT code AS id, Name FROM city;
 CREATE TABLE supervisor (code INT PRIMARY KEY, Name NVARCHAR(100), city INT);
 CREATE TABLE SO (CODE INT PRIMARY KEY, Name NVARCHAR(100), pass NVARCHAR(200), token NVARCHAR(100), Supervisor INT);
-CREATE TABLE Users (id INT PRIMARY KEY, Name NVARCHAR(100), Pass NVARCHAR(200), USERS NVARCHAR(50), USERS_PASS NVARCHAR(200));
+-- Users: the sales officers as both apps' password changes see them, so that a new password is the one Login reads.
+CREATE VIEW Users AS SELECT CODE AS id, Name, pass AS Pass, CODE AS USERS, pass AS USERS_PASS FROM SO;
 CREATE TABLE mobile_log (id INT IDENTITY(1,1) PRIMARY KEY, users INT, u_type NVARCHAR(10), edate DATETIME, m_model NVARCHAR(100), m_manufact NVARCHAR(100), m_brand NVARCHAR(100));
 CREATE TABLE Town (code INT IDENTITY(1,1) PRIMARY KEY, id AS (code), CCode INT, Zone INT, Name NVARCHAR(100), EDATE DATETIME, ACTIVE BIT, name_urdu NVARCHAR(100));
 CREATE TABLE so_town (so INT, town INT);

@@ -88,7 +88,10 @@ namespace SqlServerStandIn
             };
             if (dml != 0)
             {
-                int count = command.ExecuteNonQuery();
+                // total_changes counts the rows that a view's INSTEAD OF trigger changes too, as SQL Server counts them.
+                long before = SQLitePCL.raw.sqlite3_total_changes(db.Handle);
+                command.ExecuteNonQuery();
+                int count = (int)(SQLitePCL.raw.sqlite3_total_changes(db.Handle) - before);
                 output.Done(done, TokenWriter.DoneMore | TokenWriter.DoneCount, dml, Math.Max(count, 0));
                 return;
             }

@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
 
@@ -153,6 +154,7 @@ namespace SqlServerStandIn
                         {
                             current = statement.Sql;
                             Execute(db, current);
+                            MakeViewUpdatable(db, current);
                         }
                     }
                     Execute(db, "COMMIT");
@@ -166,6 +168,46 @@ namespace SqlServerStandIn
                 File.Delete(temporary);
                 return false;
             }
+        }
+
+        // SQL Server updates a view's plain columns in the one table under them; SQLite needs an INSTEAD OF trigger.
+        // Where two columns of the view show one column of the table, the one that the UPDATE changes is written.
+        private static void MakeViewUpdatable(SqliteConnection db, string sql)
+        {
+            Match view = Regex.Match(sql, @"^\s*CREATE\s+VIEW\s+(""?)(\w+)\1", RegexOptions.IgnoreCase);
+            if (!view.Success)
+            {
+                return;
+            }
+            string name = view.Groups[2].Value;
+            var columns = new List<(string Name, string Table, string Origin)>();
+            SQLitePCL.raw.sqlite3_prepare_v2(db.Handle, "SELECT * FROM " + Quote(name), out SQLitePCL.sqlite3_stmt prepared);
+            using (prepared)
+            {
+                for (int i = 0; i < SQLitePCL.raw.sqlite3_column_count(prepared); i++)
+                {
+                    string table = SQLitePCL.raw.sqlite3_column_table_name(prepared, i).utf8_to_string();
+                    if (table != null)
+                    {
+                        columns.Add((SQLitePCL.raw.sqlite3_column_name(prepared, i).utf8_to_string(), table, SQLitePCL.raw.sqlite3_column_origin_name(prepared, i).utf8_to_string()));
+                    }
+                }
+            }
+            if (columns.Select(c => c.Table).Distinct().Count() != 1)
+            {
+                return;
+            }
+            IEnumerable<string> set = columns.GroupBy(c => c.Origin).Select(g => Quote(g.Key) + " = CASE "
+                + string.Concat(g.Select(c => "WHEN NEW." + Quote(c.Name) + " IS NOT OLD." + Quote(c.Name) + " THEN NEW." + Quote(c.Name) + " "))
+                + "ELSE OLD." + Quote(g.First().Name) + " END");
+            string match = string.Join(" AND ", columns.Select(c => Quote(c.Origin) + " IS OLD." + Quote(c.Name)));
+            Execute(db, "CREATE TRIGGER " + Quote(name + "_update") + " INSTEAD OF UPDATE ON " + Quote(name) + " BEGIN UPDATE " + Quote(columns[0].Table)
+                + " SET " + string.Join(", ", set) + " WHERE " + match + "; END");
+        }
+
+        private static string Quote(string name)
+        {
+            return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
 
         private static void Execute(SqliteConnection db, string sql)

@@ -11,9 +11,9 @@ namespace MobileServices.Tests
         readonly Seed seed = Seed.SalesOfficer();
         int category;
 
-        object Vehicle(string id, string vin, string model)
+        object Vehicle(string id, string vin, string model, string image = Seed.Png)
         {
-            return new { app_key = Service.AppKey, token = seed.Token, user_id = seed.UserId, id = id, vin = vin, maker = "Maker", model = model, colour = "Red", mileage = "1200", regno = "R-1", engno = "E-1", fuel_type = "Petrol", years = "2020", name = "Owner", address = "Street", phone = "1", mobile = "2", image = Seed.Png };
+            return new { app_key = Service.AppKey, token = seed.Token, user_id = seed.UserId, id = id, vin = vin, maker = "Maker", model = model, colour = "Red", mileage = "1200", regno = "R-1", engno = "E-1", fuel_type = "Petrol", years = "2020", name = "Owner", address = "Street", phone = "1", mobile = "2", image = image };
         }
 
         string AddVehicle()
@@ -53,12 +53,16 @@ namespace MobileServices.Tests
         [Fact]
         public void UpdatePasswordChecksTheOldPassword()
         {
-            var wrong = new { app_key = Service.AppKey, user_id = "user" + seed.Code, pass_old = "wrong", pass_new = "next" };
+            var stale = new { app_key = Service.AppKey, token = "old", user_id = seed.UserId, pass_old = Seed.Password, pass_new = "next" };
+            Assert.Equal(403, Service.Post("api/Mobile/UpdatePassword", stale).Status);
+
+            var wrong = new { app_key = Service.AppKey, token = seed.Token, user_id = seed.UserId, pass_old = "wrong", pass_new = "next" };
             Assert.Equal("Old Password Not Matched", Service.Post("api/Mobile/UpdatePassword", wrong).Message);
 
-            var right = new { app_key = Service.AppKey, user_id = "user" + seed.Code, pass_old = Seed.Password, pass_new = "next" };
+            var right = new { app_key = Service.AppKey, token = seed.Token, user_id = seed.UserId, pass_old = Seed.Password, pass_new = "next" };
             Assert.Equal(1, Service.Post("api/Mobile/UpdatePassword", right).Status);
             Assert.Equal("next", PasswordHashing.Decrypt((string)Database.Scalar("select USERS_PASS from Users where id=@p0", seed.Code)));
+            Assert.Equal(1, seed.Login("next").Result.Status);
         }
 
         [Fact]
@@ -71,6 +75,10 @@ namespace MobileServices.Tests
             Result again = Service.Post("api/Mobile/AddVehicle", Vehicle(null, " " + vin + " ", "Model A"));
             Assert.Equal(-1, again.Status);
             Assert.Equal("Vin Number Already Exist", again.Message);
+
+            Result noImage = Service.Post("api/Mobile/AddVehicle", Vehicle(null, vin + "B", "Model A", ""));
+            Assert.Equal(0, noImage.Status);
+            Assert.Equal(0, Database.Int("select count(*) from vehicle where vin=@p0", vin + "B"));
         }
 
         [Fact]

@@ -40,6 +40,9 @@ namespace MobileServices.Tests
             Result refused = Service.Post("GetZone", new { UserId = seed.UserId, Token = old, App_Key = Service.AppKey });
             Assert.Equal(403, refused.Status);
             Assert.Equal("Data Not Found", Service.Post("GetZone", seed.UserInfo).Message);
+
+            Database.Scalar("update SO set pass=null where CODE=@p0", seed.Code);
+            Assert.Equal(0, seed.Login("").Result.Status);
         }
 
         [Fact]
@@ -83,6 +86,8 @@ namespace MobileServices.Tests
             Result again = Service.Post("AddTown", new { UserInfo = seed.UserInfo, TownId = "", TownName = name, ZoneId = seed.UserId });
             Assert.Equal(0, again.Status);
             Assert.Equal("Town Name Already Exist", again.Message);
+            Result kept = Service.Post("AddTown", new { UserInfo = seed.UserInfo, TownId = town.ToString(), TownName = name, ZoneId = seed.UserId });
+            Assert.Equal("Town Updated Succesfully", kept.Message);
 
             Result edited = Service.Post("AddTown", new { UserInfo = seed.UserInfo, TownId = town.ToString(), TownName = name + " renamed", ZoneId = seed.UserId });
             Assert.Equal("Town Updated Succesfully", edited.Message);
@@ -116,6 +121,8 @@ namespace MobileServices.Tests
             Result renamed = Service.Post("AddTransport", new { UserInfo = seed.UserInfo, TransportId = id.ToString(), TransportName = name + " renamed", Image = "" });
             Assert.Equal("Transport Updated Succesfully", renamed.Message);
             Assert.Equal(name + " renamed", Database.Scalar("select Name from Transport where code=@p0", id));
+            Result kept = Service.Post("AddTransport", new { UserInfo = seed.UserInfo, TransportId = id.ToString(), TransportName = name + " renamed", Image = Seed.Png });
+            Assert.Equal("Transport Updated Succesfully", kept.Message);
         }
 
         [Fact]
@@ -132,6 +139,8 @@ namespace MobileServices.Tests
             Result edited = Service.Post("AddCustomer", new { UserInfo = seed.UserInfo, CustomerId = id.ToString(), CustomerName = name + " edited", Title = "Title", Contact1 = "333", Contact2 = "", Address = "Street 2", Town = seed.Town.ToString(), Transport = "", Image = "" });
             Assert.Equal("Customer Updated Succesfully", edited.Message);
             Assert.Equal("333", Database.Scalar("select Contact1 from Customer where id=@p0 and Transport is null and image_url is null", id));
+            Result kept = Service.Post("AddCustomer", new { UserInfo = seed.UserInfo, CustomerId = id.ToString(), CustomerName = name + " edited", Title = "Title", Contact1 = "444", Contact2 = "", Address = "Street 2", Town = seed.Town.ToString(), Transport = "", Image = "" });
+            Assert.Equal("Customer Updated Succesfully", kept.Message);
         }
 
         [Fact]
@@ -165,6 +174,8 @@ namespace MobileServices.Tests
             return new { UserInfo = seed.UserInfo, id = id, orderno = "1", zone = seed.UserId, town = seed.Town.ToString(), customer = customer.ToString(), transport = "", edate = "", total_qty = "5", total_amount = "50", OrderDetail = lines };
         }
 
+        const string BadLine = "[{\"product\":\"x\",\"qty\":1,\"rate\":10,\"amount\":10}]";
+
         static int PlaceOrder(Seed seed, int customer)
         {
             string two = "[{\"product\":" + seed.Product + ",\"qty\":2,\"rate\":10,\"amount\":20},{\"product\":" + seed.Product + ",\"qty\":3,\"rate\":10,\"amount\":30}]";
@@ -176,7 +187,10 @@ namespace MobileServices.Tests
         public void NewOrderWritesMasterAndLines()
         {
             Seed seed = Seed.SalesOfficer();
-            int order = PlaceOrder(seed, seed.Customer("Buyer " + seed.Code));
+            int customer = seed.Customer("Buyer " + seed.Code);
+            Assert.Equal("Database Exception", Service.Post("NewOrder", Order(seed, customer, null, BadLine)).Message);
+            Assert.Equal(0, Database.Int("select count(*) from OrderMaster where customer=@p0", customer));
+            int order = PlaceOrder(seed, customer);
             Assert.Equal(2, Database.Int("select count(*) from OrderDetail where pid=@p0", order));
         }
 
@@ -186,6 +200,8 @@ namespace MobileServices.Tests
             Seed seed = Seed.SalesOfficer();
             int customer = seed.Customer("Buyer " + seed.Code);
             int order = PlaceOrder(seed, customer);
+            Assert.Equal("Database Exception", Service.Post("UpdateOrder", Order(seed, customer, order.ToString(), BadLine)).Message);
+            Assert.Equal(2, Database.Int("select count(*) from OrderDetail where pid=@p0", order));
             string one = "[{\"product\":" + seed.Product + ",\"qty\":5,\"rate\":10,\"amount\":50}]";
             Assert.Equal("Order Updated Successfully", Service.Post("UpdateOrder", Order(seed, customer, order.ToString(), one)).Message);
             Assert.Equal(5, Database.Int("select sum(qty) from OrderDetail where pid=@p0 having count(*)=1", order));
@@ -212,6 +228,7 @@ namespace MobileServices.Tests
             Result changed = Service.Post("PasswordUpdate", new { UserInfo = seed.UserInfo, OldPass = Seed.Password, NewPass = "next" });
             Assert.Equal(1, changed.Status);
             Assert.Equal("next", PasswordHashing.Decrypt((string)Database.Scalar("select Pass from Users where id=@p0", seed.Code)));
+            Assert.Equal(1, seed.Login("next").Result.Status);
         }
     }
 }

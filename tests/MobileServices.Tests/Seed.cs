@@ -24,9 +24,8 @@ namespace MobileServices.Tests
             string pass = PasswordHashing.Encrypt(Password);
             Database.Scalar("insert into province(code,Name) values(@p0,@p1); insert into city(code,Name,pcode) values(@p0,@p2,@p0);"
                 + " insert into supervisor(code,Name,city) values(@p0,'Supervisor',@p0);"
-                + " insert into SO(CODE,Name,pass,Supervisor) values(@p0,'Officer',@p3,@p0);"
-                + " insert into Users(id,Name,Pass,USERS,USERS_PASS) values(@p0,'Officer',@p3,@p4,@p3);",
-                seed.Code, "Province " + seed.Code, "City " + seed.Code, pass, "user" + seed.Code);
+                + " insert into SO(CODE,Name,pass,Supervisor) values(@p0,'Officer',@p3,@p0);",
+                seed.Code, "Province " + seed.Code, "City " + seed.Code, pass);
             seed.Town = Database.Int("insert into Town(CCode,Zone,Name,ACTIVE) values(@p0,@p0,@p1,1); select SCOPE_IDENTITY();", seed.Code, "Town " + seed.Code);
             seed.Transport = Database.Int("insert into Transport(Name,Active) values(@p0,1); select SCOPE_IDENTITY();", "Transport " + seed.Code);
             seed.Product = Database.Int("insert into so_town(so,town) values(@p0,@p1); insert into trans_profile(trans_code,town_code) values(@p2,@p1);"
