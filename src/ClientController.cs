@@ -75,8 +75,7 @@ namespace MobileServices.Controllers
                 {
                     string token = PasswordHashing.get_unique_string();
 
-                    int a = 1;
-                    a = DbFile.IList_execute("Update SO set token='" + token + "' where cODE='" + Quote(email.Trim()) + "'");
+                    int a = DbFile.IList_execute("Update SO set token='" + token + "' where cODE='" + Quote(email.Trim()) + "'");
                     
                     if (a > 0)
                     {
@@ -88,10 +87,9 @@ namespace MobileServices.Controllers
                             sql = " Insert Into mobile_log(users,u_type,edate,m_model,m_manufact,m_brand) values(" + dt.Rows[0]["id"] + ",'SO','" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "','" + Quote(json.Model) + "','" + Quote(json.Manufacturar) + "','" + Quote(json.Brand) + "')";
                             DbFile.IList_execute(sql);
                         }
-                        var science = JsonConvert.SerializeObject(dt);
                         obj.Status = 1;
                         obj.Message = "User Found!";
-                        obj.Response = science;
+                        obj.Response = JsonConvert.SerializeObject(dt);
                     }
                 }
 
