@@ -57,7 +57,6 @@ namespace MobileServices.Controllers
                     obj.Message = "Device key Is Empty";
                     return obj;
                 }
-                dt = new DataTable();
                 string get_pass_sql = "select pass from dbo.SO where CODE='" + Quote(email) + "'";
                 string email_pass = DbFile.IList_ExecuteScalerValue_String(get_pass_sql);
                 if (email_pass.Trim() == String.Empty)
@@ -112,7 +111,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string sql = " Select distinct c.code as [Zone_Id],c.Name as Zone_Name  from ac  inner  join town t on t.code=ac.town  inner  join city c on c.code=t.CCode  inner  join so on so.code=ac.so  where  ac.so = " + Number(UserInfo.UserId) + " order by c.Name";
                 dt = DbFile.IList_GetTable(sql);
                 if (dt != null)
@@ -156,7 +154,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string sql = "  select c.code as [Zone_Id],c.Name as Zone_Name,t.code as [Town_Id],  t.Name as Town_Name,isnull(a.Total,0) as Total from so_town st  inner join town t on t.code=st.town  inner join city c on c.code=t.CCode  inner join so on so.code=st.so  left join(select ac.so,ac.town,count(*) as Total   from ac where ac.so=" + Number(UserInfo.UserId) + " group by ac.so,ac.town)a on a.town=st.town  where st.so = " + Number(UserInfo.UserId);
                 if (json.TownId != null)
                 {
@@ -205,7 +202,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string sel = "select Code from Town where Name='" + Quote(json.TownName.Trim()) + "' and CCode="+Number(json.ZoneId) + ";";
                 int check=DbFile.IList_ExecuteScalerValue(sel);
                 if(check>0 && check.ToString() != json.TownId)
@@ -263,7 +259,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string sql = " DECLARE @zone INT;DECLARE @province INT;  Set @zone=( Select top 1  city from so inner join supervisor su on su.code=so.Supervisor where so.code=" + Number(UserInfo.UserId) + ");  Set @province=(select pr.code from province pr inner join city c on c.pcode=pr.code where c.code=@zone); select distinct tr.Code as Id,tr.Name from trans_profile tp  inner join transport tr on tr.code=tp.trans_code  inner join town t on t.code=tp.town_code  inner join city c on c.code=t.ccode  inner join province pr on pr.code=c.pcode  where pr.code=@province and tr.Name!=''  ";
                 if (json.TransportId != null)
                 {
@@ -312,7 +307,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string sel = "select top 1 code from Transport where Name='" + Quote(json.TransportName.Trim()) + "' ;";
                 int check = DbFile.IList_ExecuteScalerValue(sel);
                 string id = "";
@@ -414,7 +408,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string id = "";
                 string sel = "select top 1 acode from ac where Title='" + Quote(json.CustomerName.Trim()) + "' ;";
                 int check = DbFile.IList_ExecuteScalerValue(sel);
@@ -494,7 +487,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string sql = " Select c.*,t.Name as Town_Name,tr.Name as tr_Name,  z.id as Zone_Id,z.Name as Zone_Name from Customer c  inner join Users u on u.id=c.Users  inner join Town t on t.id=c.Town  inner join Zone z on z.id=t.Zone  left join Transport tr on tr.id=c.Transport  where u.id = " + Number(UserInfo.UserId);
                 if (json.CustomerId != null)
                 {
@@ -730,7 +722,6 @@ namespace MobileServices.Controllers
                 {
                     return obj;
                 }
-                dt = new DataTable();
                 string get_pass_sql = "select Pass from dbo.Users where id=" + Number(UserInfo.UserId);
                 string email_pass = DbFile.IList_ExecuteScalerValue_String(get_pass_sql);
                 if (email_pass.Trim() == String.Empty)
