@@ -358,13 +358,13 @@ namespace MobileServices.Controllers
                 {
                     if ((json.Image ?? "").Trim() != "")
                     {
-                        SaveImage(id.ToString(), json.Image, "Transports");
-                        string sql2 = " Update Transport set url='/Images/Transports/" + id.ToString() + "/" + id.ToString() + ".jpg' where id=" + id.ToString() + ";";
+                        SaveImage(id, json.Image, "Transports");
+                        string sql2 = " Update Transport set url='/Images/Transports/" + id + "/" + id + ".jpg' where id=" + id + ";";
                         DbFile.IList_execute(sql2);
                     }
                     else
                     {
-                        string sql2 = " Update Transport set url=null  where id=" + id.ToString() + ";";
+                        string sql2 = " Update Transport set url=null  where id=" + id + ";";
                         DbFile.IList_execute(sql2);
                     }
                 }
@@ -459,13 +459,13 @@ namespace MobileServices.Controllers
                 {
                     if ((json.Image ?? "").Trim() != "")
                     {
-                        SaveImage(id.ToString(), json.Image, "Customer");
-                        string sql2 = " Update Customer set image_url='/Images/Customer/" + id.ToString() + "/" + id.ToString() + ".jpg' where id=" + id.ToString() + ";";
+                        SaveImage(id, json.Image, "Customer");
+                        string sql2 = " Update Customer set image_url='/Images/Customer/" + id + "/" + id + ".jpg' where id=" + id + ";";
                         DbFile.IList_execute(sql2);
                     }
                     else
                     {
-                        string sql2 = " Update Customer set image_url=null  where id=" + id.ToString() + ";";
+                        string sql2 = " Update Customer set image_url=null  where id=" + id + ";";
                         DbFile.IList_execute(sql2);
                     }
                 }
@@ -582,7 +582,7 @@ namespace MobileServices.Controllers
                 {
                     OrderNo = max + 1;
                 }
-                DataTable OrderDetail = (DataTable)JsonConvert.DeserializeObject(json.OrderDetail.ToString(), (typeof(DataTable)));
+                DataTable OrderDetail = JsonConvert.DeserializeObject<DataTable>(json.OrderDetail);
                 string sql = "insert into OrderMaster(orderno,users,zone,town,customer,transport,edate,total_qty,total_amount) values(" + OrderNo + "," + Number(UserInfo.UserId) + "," + Convert.ToInt32(json.zone) + "," + Convert.ToInt32(json.town) + "," + Convert.ToInt32(json.customer) + "," + (json.transport.Trim() == "" ? "null" : Convert.ToInt32(json.transport).ToString()) + ",'" + DateTime.Now.ToString("yyyy-MM-dd") + "'," + Convert.ToDecimal(json.total_qty) + "," + Convert.ToDecimal(json.total_amount) + ");select SCOPE_IDENTITY() as code;";
                 using (SqlConnection con = new SqlConnection(DbFile.cs))
                 {
@@ -647,7 +647,7 @@ namespace MobileServices.Controllers
                         if (id > 0)
                         {
                             sql = "";
-                            DataTable OrderDetail = (DataTable)JsonConvert.DeserializeObject(json.OrderDetail.ToString(), (typeof(DataTable)));
+                            DataTable OrderDetail = JsonConvert.DeserializeObject<DataTable>(json.OrderDetail);
                             foreach (DataRow pdr in OrderDetail.Rows)
                             {
                                 sql += "insert into OrderDetail(pid,product,qty,rate,amount) values(" + Convert.ToInt32(json.id) + "," + Number(pdr["product"]) + "," + Convert.ToDecimal(pdr["qty"]) + "," + Convert.ToDecimal(pdr["rate"]) + "," + Convert.ToDecimal(pdr["amount"]) + ");";

@@ -245,7 +245,7 @@ namespace MobileServices.Controllers
 
                 int status = 0;
 
-                int code = DbFile.IList_ExecuteScalerValue("select code from vehicle where LTRIM(RTRIM(vin))='" + SqlText(json.vin.ToString().Trim()) + "'");
+                int code = DbFile.IList_ExecuteScalerValue("select code from vehicle where LTRIM(RTRIM(vin))='" + SqlText(json.vin.Trim()) + "'");
                 if (code > 0)
                 {
                     r.Status = -1;
@@ -329,7 +329,7 @@ namespace MobileServices.Controllers
 
                 int status = 0;
 
-                int code = DbFile.IList_ExecuteScalerValue("select code from vehicle where LTRIM(RTRIM(vin))='" + SqlText(json.vin.ToString().Trim()) + "' and code!='" + SqlText(json.id) + "'");
+                int code = DbFile.IList_ExecuteScalerValue("select code from vehicle where LTRIM(RTRIM(vin))='" + SqlText(json.vin.Trim()) + "' and code!='" + SqlText(json.id) + "'");
                 if (code > 0)
                 {
                     r.Status = -1;
@@ -600,8 +600,8 @@ namespace MobileServices.Controllers
                                     command.Parameters[0].Value = inspection_code_detail;
                                     command.Parameters[1].Value = Convert.ToInt32(dr["inspection_master"]);
                                     command.Parameters[2].Value = Convert.ToInt32(dr["inspection_parameter"]);
-                                    command.Parameters[3].Value = Convert.ToString("");
-                                    command.Parameters[4].Value = Convert.ToString("");
+                                    command.Parameters[3].Value = "";
+                                    command.Parameters[4].Value = "";
                                     status += command.ExecuteNonQuery();
                                 }
                             }
@@ -679,7 +679,7 @@ namespace MobileServices.Controllers
                 int inspection_code_detail = 0;
                 int log_code = 0;
 
-                System.Data.DataTable dt = (System.Data.DataTable)Newtonsoft.Json.JsonConvert.DeserializeObject(json.data, typeof(System.Data.DataTable));
+                DataTable dt = Newtonsoft.Json.JsonConvert.DeserializeObject<DataTable>(json.data);
 
                 try
                 {
