@@ -446,7 +446,7 @@ namespace MobileServices.Controllers
 
         [Route("api/Mobile/GetInpsectionForm")]
         [HttpPost]
-        public Result GetInpectionForm(GetInspectionForm json)
+        public Result GetInspectionForm(GetInspectionForm json)
         {
             Result r = new Result();
             try

@@ -139,7 +139,7 @@ namespace MobileServices.Tests
         }
 
         [Fact]
-        public void GetInpsectionFormGivesCategoriesAndParameters()
+        public void GetInspectionFormGivesCategoriesAndParameters()
         {
             string vin = AddVehicle();
             int id = AddInspection(vin);
