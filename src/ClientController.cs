@@ -339,9 +339,9 @@ namespace MobileServices.Controllers
                 else
                 {
                     string sql2 = " Update Transport set Name='" + Quote(json.TransportName.Trim()) + "'  where id=" + json.TransportId + ";";
-                    int ton_n_id2 = DbFile.IList_execute(sql2);
+                    int transport_n_id2 = DbFile.IList_execute(sql2);
                     id = json.TransportId;
-                    if (ton_n_id2 > 0)
+                    if (transport_n_id2 > 0)
                     {
                         obj.Status = 1;
                         obj.Message = "Transport Updated Succesfully";
